@@ -4,6 +4,7 @@ namespace Fractron2
 	
 	using OpenTK;
 	using OpenTK.Graphics;
+	using OpenTK.Graphics.OpenGL;
 	
 	using MTUtil;
 

@@ -108,7 +108,7 @@ namespace Fractron2
                 foreach (var infoEntry in engine.GetDeviceInfo())
                 {
                     item = new Label();
-                    item.Text = infoEntry.Key;
+                    item.Text = infoEntry.Name;
                     item.Anchor = AnchorStyles.Top | AnchorStyles.Right;
                     deviceTable.Controls.Add(item);
                     item = new Label();
