@@ -44,11 +44,6 @@ namespace MTUtil
             M0 = m0; M1 = m1; M2 = m2; M3 = m3; Tx = tx; Ty = ty;
         }
 
-        public Vec2 Apply(Vec2 p)
-        {
-            return new Vec2(p.X * M0 + p.Y * M2 + Tx, p.X * M1 + p.Y * M3 + Ty);
-        }
-
         public Affine2D Inverse()
         {
             float det = M0 * M3 - M1 * M2;

@@ -148,7 +148,6 @@ namespace Fractron2
             using (RenderOptionsDialog dialog = new RenderOptionsDialog())
             {
                 DialogResult result = dialog.ShowDialog(this);
-                glControl.MakeCurrent();
                 if (dialog.Engine == null)
                     return;
                 if (result == DialogResult.OK)

@@ -203,7 +203,7 @@ void main() {
         /// <summary>
         /// Starts the chaos game again from random points with the current fractal and palette.
         /// </summary>
-        protected virtual void Restart()
+        void Restart()
         {
             restart = false;
             var branches = FractalManager.Branches;
