@@ -374,16 +374,15 @@ namespace Fractron2
 		{
 			try
 			{
-				TextWriter writer = new StreamWriter(filename);
-				XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
-				// Mapping the empty prefix to the empty namespace stops the serializer from
-				// writing the xsi and xsd namespace declarations on the root element.
-				ns.Add("", "");
-				XmlSerializer serializer = new XmlSerializer(typeof(Fractal));
-				serializer.Serialize(writer, fractal, ns);
-				// The writer is closed only on success; when an exception is caught here, the file
-				// stays open.
-				writer.Close();
+				using (TextWriter writer = new StreamWriter(filename))
+				{
+					XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
+					// Mapping the empty prefix to the empty namespace stops the serializer from
+					// writing the xsi and xsd namespace declarations on the root element.
+					ns.Add("", "");
+					XmlSerializer serializer = new XmlSerializer(typeof(Fractal));
+					serializer.Serialize(writer, fractal, ns);
+				}
 			}
 			catch(FileNotFoundException ex)
 			{
@@ -404,14 +403,15 @@ namespace Fractron2
 			try
 			{
 				Fractal newFractal;
-				TextReader reader = new StreamReader(filename);
-				XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
-				ns.Add("", "");
-				XmlSerializer serializer = new XmlSerializer(typeof(Fractal));
-				// Deserialize returns a whole new Fractal, so a failure part way through leaves
-				// the current one untouched.
-				newFractal = (Fractal)serializer.Deserialize(reader);
-				reader.Close();
+				using (TextReader reader = new StreamReader(filename))
+				{
+					XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
+					ns.Add("", "");
+					XmlSerializer serializer = new XmlSerializer(typeof(Fractal));
+					// Deserialize returns a whole new Fractal, so a failure part way through leaves
+					// the current one untouched.
+					newFractal = (Fractal)serializer.Deserialize(reader);
+				}
 			
 				// If we got here, deserialization succeeded.
 				// We won't clobber our old fractal unless the new one is valid.
@@ -458,13 +458,12 @@ namespace Fractron2
 				writer.WriteLine("Shared Memory: " + (dev.SharedMemory >> 10) + " Kb per multiprocessor");
 			}
 			
-			// The button is added before the fill-docked text box; with this order the text box
-			// fills the space left above the button.
+			// The fill-docked text box is added before the button: docking starts from the control
+			// added last, so the text box fills the space left above the button.
 			Button okButton = new Button();
 			okButton.Text = "OK";
 			okButton.Dock = DockStyle.Bottom;
 			okButton.Click += HandleOkClicked;
-			Controls.Add(okButton);
 			
 			TextBox text = new TextBox();
 			text.ReadOnly = true;
@@ -472,6 +471,7 @@ namespace Fractron2
 			text.Text = writer.ToString();
 			text.Dock = DockStyle.Fill;
 			Controls.Add(text);
+			Controls.Add(okButton);
 		}
 		
 		public void HandleOkClicked(object sender, EventArgs ea)

@@ -68,12 +68,14 @@ namespace Fractron2
 				int yPos = 1 + Util.Clamp((int)(c.Y * 255), 0, 255);
 				// A thick black ring under a thin white one keeps the marker visible on both light
 				// and dark parts of the palette.
-				Pen bigPen = new Pen(Color.Black, 3);
-				Pen littlePen = new Pen(Color.White, 1);
-				g.SmoothingMode = SmoothingMode.AntiAlias;
-				g.DrawEllipse(bigPen, xPos - 3, yPos - 3, 6, 6);
-				g.DrawEllipse(littlePen, xPos - 3, yPos - 3, 6, 6);
-				g.SmoothingMode = SmoothingMode.Default;
+				using (Pen bigPen = new Pen(Color.Black, 3))
+				using (Pen littlePen = new Pen(Color.White, 1))
+				{
+					g.SmoothingMode = SmoothingMode.AntiAlias;
+					g.DrawEllipse(bigPen, xPos - 3, yPos - 3, 6, 6);
+					g.DrawEllipse(littlePen, xPos - 3, yPos - 3, 6, 6);
+					g.SmoothingMode = SmoothingMode.Default;
+				}
 			}
 			else
 			{
