@@ -220,7 +220,7 @@ namespace Fractron2
 		public static event FractalChangedHandler
 		BranchSelected, 	// Called when the currently-selected branch changes
 		GeometryChanged,	// Called when any geometry (transforms, cem, etc) is changed
-		ToneMapChagned, 	// Called when the fractal's "tone map" changes (i.e. gamma or brightness)
+		ToneMapChanged, 	// Called when the fractal's "tone map" changes (i.e. gamma or brightness)
 		PaletteChanged;		// Called when the palette image is changed
 		
 		/// <summary>
@@ -336,8 +336,8 @@ namespace Fractron2
 		
 		public static void NotifyToneMapChanged(object triggeredBy)
 		{
-			if (ToneMapChagned != null)
-				ToneMapChagned(fractal, triggeredBy);
+			if (ToneMapChanged != null)
+				ToneMapChanged(fractal, triggeredBy);
 		}
 		
 		public static void NotifyPaletteChanged(object triggeredBy)
