@@ -194,7 +194,7 @@ namespace Fractron2
             else if (v2 > v3)
             {
                 vtmp1 = y * cos30;
-                vtmp2 = x * -0.75f + y * cos30_2;
+                vtmp2 = x * -cos30Sq + y * cos30_2;
 
                 if (vtmp1 > cos30Sq)
                     vmax = Math.Min(vmax, cos30Sq / vtmp1);
@@ -209,7 +209,7 @@ namespace Fractron2
             else
             {
                 vtmp1 = y * -cos30;
-                vtmp2 = x * -0.75f + y * -cos30_2;
+                vtmp2 = x * -cos30Sq + y * -cos30_2;
 
                 if (vtmp1 > cos30Sq)
                     vmax = Math.Min(vmax, cos30Sq / vtmp1);

@@ -190,7 +190,7 @@ void main() {
             GL.Uniform1(GL.GetUniformLocation(toneMapProgram, "gamma"), FractalManager.Gamma);
             // The reference density grows with the points plotted per pixel, so the picture keeps
             // its brightness while it fills in.
-            GL.Uniform1(GL.GetUniformLocation(toneMapProgram, "reference"), 20f * plotted / ((float)xRes * yRes) + 1f);
+            GL.Uniform1(GL.GetUniformLocation(toneMapProgram, "reference"), 20f * plotted / (xRes * yRes) + 1f);
             DrawQuad();
         }
 
